@@ -300,15 +300,16 @@ namespace SimpleWpfInstaller
         {
             // Each file counts as one item and each subfolder as one more item on top of its own
             // contents. Example: a root with 2 files and 1 subfolder holding 3 files gives 2 + 3 +
-            // 1 = 6.
+            // 1 = 6. The "setups" and ".git" folders are skipped, as in CopyDirectoryExceptSetups.
             int count = Directory.GetFiles(sourceDir).Length;
 
             foreach (string subDir in Directory.GetDirectories(sourceDir))
             {
-                count += CountTotalItems(subDir);
-            }
+                if (Path.GetFileName(subDir).Equals("setups", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(subDir).Equals(".git", StringComparison.OrdinalIgnoreCase))
+                    continue;
 
-            count += Directory.GetDirectories(sourceDir).Length;
+                count += CountTotalItems(subDir) + 1;
+            }
 
             return count;
         }
@@ -321,8 +322,14 @@ namespace SimpleWpfInstaller
         private void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             ProgressScreen.Visibility = Visibility.Hidden;
-            // The finish screen is shown in every case, including when the copy threw an
-            // exception, which then arrives in e.Error.
+            // An exception from the copy arrives in e.Error: it is reported and the folder screen
+            // is shown again, so the install can be retried.
+            if (e.Error != null)
+            {
+                System.Windows.MessageBox.Show("Ошибка при копировании файлов: " + e.Error.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
+                DestinationScreen.Visibility = Visibility.Visible;
+                return;
+            }
             FinishScreen.Visibility = Visibility.Visible;
         }
 
