@@ -40,13 +40,12 @@ namespace SimpleWpfInstaller
         private void SetDefaultDestinationPath()
         {
             string steamPath = GetSteamPath();
-            string folderName = GameName;
 
             // First tries the Steam path from the registry, then a SteamLibrary folder in the root
             // of each drive, and finally a guessed default path.
             if (!string.IsNullOrEmpty(steamPath))
             {
-                string steamLibraryPath = Path.Combine(steamPath, @"steamapps\common", folderName);
+                string steamLibraryPath = Path.Combine(steamPath, @"steamapps\common", GameName);
                 if (Directory.Exists(steamLibraryPath))
                 {
                     string gameExePath = Path.Combine(steamLibraryPath, GameName + ".exe");
@@ -61,7 +60,7 @@ namespace SimpleWpfInstaller
             }
 
             // Ищем папку игры на всех дисках
-            string detectedPath = FindGameFolder(folderName);
+            string detectedPath = FindGameFolder(GameName);
             if (!string.IsNullOrEmpty(detectedPath))
             {
                 txtDestinationFolder.Text = detectedPath;
@@ -69,7 +68,7 @@ namespace SimpleWpfInstaller
             else
             {
                 // Если не найдено, используем предполагаемый путь
-                string assumedPath = Path.Combine(@"C:\Program Files (x86)\Steam\steamapps\common", folderName);
+                string assumedPath = Path.Combine(@"C:\Program Files (x86)\Steam\steamapps\common", GameName);
                 txtDestinationFolder.Text = assumedPath;
                 // The "found automatically" label is hidden only when the guessed path is used.
                 // Finding the game in the registry or on a drive keeps it visible.
