@@ -156,10 +156,9 @@ namespace SimpleWpfInstaller
         {
             // The translation root is the parent of the folder holding this executable, so the
             // installer must run from a subfolder of the translation tree.
-            string appDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
-            string sourceDir = appDir;
+            string sourceDir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ".."));
             string destinationDir = txtDestinationFolder.Text;
-            string gamesDir = Path.Combine(appDir, "games");
+            string gamesDir = Path.Combine(sourceDir, "games");
 
             if (!Directory.Exists(gamesDir))
             {
